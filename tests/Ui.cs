@@ -34,4 +34,16 @@ static class Ui {
             Thread.Sleep(10);
         }
     }
+
+    // Answers each message box that opens while the action runs, and returns their captions.
+    public static List<string> Answering(Action action) {
+        var captions = new List<string>();
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (s, e) => {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) { captions.Add(box.Text); box.DialogResult = DialogResult.OK; }
+        };
+        timer.Start();
+        try { action(); } finally { timer.Dispose(); }
+        return captions;
+    }
 }

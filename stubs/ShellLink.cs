@@ -1,0 +1,11 @@
+// Stand-in for the Windows Shell's link object, built into Setup off Windows: Save writes the shortcut as a plain-text freedesktop entry.
+using System; using System.IO; using System.Runtime.InteropServices.ComTypes; using System.Text;
+partial class Setup {
+ class ShellLink : IShellLink, IPersistFile { string target, arguments, folder, description, icon;
+  public void SetPath(string p){target=p;} public void SetArguments(string p){arguments=p;} public void SetWorkingDirectory(string p){folder=p;} public void SetDescription(string p){description=p;} public void SetIconLocation(string p,int i){icon=p;}
+  public void Save(string file,bool remember){Directory.CreateDirectory(Path.GetDirectoryName(file));File.WriteAllText(file,"[Desktop Entry]\nType=Application\nName="+Path.GetFileNameWithoutExtension(file)+"\nComment="+description+"\nExec="+("\""+target+"\" "+arguments).Trim()+"\nPath="+folder+"\nIcon="+icon+"\n");}
+  public void GetPath(StringBuilder p,int c,IntPtr d,int f){throw new NotSupportedException();} public void GetIDList(out IntPtr p){throw new NotSupportedException();} public void SetIDList(IntPtr p){throw new NotSupportedException();} public void GetDescription(StringBuilder p,int c){throw new NotSupportedException();} public void GetWorkingDirectory(StringBuilder p,int c){throw new NotSupportedException();} public void GetArguments(StringBuilder p,int c){throw new NotSupportedException();}
+  public void GetHotkey(out short h){throw new NotSupportedException();} public void SetHotkey(short h){throw new NotSupportedException();} public void GetShowCmd(out int c){throw new NotSupportedException();} public void SetShowCmd(int c){throw new NotSupportedException();} public void GetIconLocation(StringBuilder p,int c,out int i){throw new NotSupportedException();} public void SetRelativePath(string p,int r){throw new NotSupportedException();} public void Resolve(IntPtr h,int f){throw new NotSupportedException();}
+  public void GetClassID(out Guid g){throw new NotSupportedException();} public int IsDirty(){throw new NotSupportedException();} public void Load(string file,int mode){throw new NotSupportedException();} public void SaveCompleted(string file){throw new NotSupportedException();} public void GetCurFile(out string file){throw new NotSupportedException();}
+ }
+}
